@@ -10,6 +10,7 @@ namespace Gallaren
     // triangle inside each arm's swing envelope (from the pivot out towards the launch point) moves to a new
     // mesh hanging off a pivot object, which swings around its vertical axis when the rocket ignites or leaves
     // the pad. Arms that yield too few triangles are left fixed.
+    [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class GallarenPadArms : MonoBehaviour
     {
         const string PivotName = "SERVICE_ARM_R3_SWING_PIVOT_CONTROL_ART_ZERO";
