@@ -303,6 +303,11 @@ namespace UnityEngine
                 foreach (MonoBehaviour b in Live().ToArray())
                     if (b.started && b.isActiveAndEnabled) Send(b, message);
             }
+            DestroyPending();
+        }
+
+        static void DestroyPending()
+        {
             while (destroyQueue.Count > 0)
             {
                 Object o = destroyQueue[0];
@@ -361,12 +366,13 @@ namespace UnityEngine
             o.destroyed = true;
         }
 
-        // A scene change: every object not kept by DontDestroyOnLoad goes, now.
+        // A scene change: every object not kept by DontDestroyOnLoad goes, now, and so do those that
+        // were passed to Destroy (also from OnDestroy as the scene went).
         internal static void UnloadScene(bool all)
         {
             foreach (GameObject g in objects.ToArray())
                 if (!g.destroyed && g.transform.parent == null && (all || !g.keep)) DestroyNow(g);
-            destroyQueue.Clear();
+            DestroyPending();
         }
 
         // Host side: a new session - every object goes, kept ones too.
