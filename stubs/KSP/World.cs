@@ -163,11 +163,13 @@ public class Part : MonoBehaviour
         foreach (PartModule m in Modules.ToArray()) m.OnStart(s);
     }
 
-    // A module from a MODULE node: its type by name from the loaded assemblies, its KSPFields read.
+    // A module from a MODULE node: its type by name from the game's own (stock modules) and the loaded
+    // assemblies, its KSPFields read.
     public PartModule AddModule(ConfigNode node)
     {
         string typeName = node.GetValue("name");
-        Type t = AssemblyLoader.loadedAssemblies.Select(a => a.assembly.GetTypes().FirstOrDefault(x => x.Name == typeName))
+        Type t = AssemblyLoader.loadedAssemblies.Select(a => a.assembly).Prepend(typeof(Part).Assembly)
+            .Select(a => a.GetTypes().FirstOrDefault(x => x.Name == typeName))
             .FirstOrDefault(x => x != null && typeof(PartModule).IsAssignableFrom(x));
         if (t == null) { Debug.LogWarning("[Part] no PartModule named " + typeName); return null; }
         var m = (PartModule)gameObject.AddComponent(t);
