@@ -127,6 +127,6 @@ public class TimeWarp
     public static readonly TimeWarp fetch = new TimeWarp();
     public readonly float[] warpRates = { 1f, 5f, 10f, 50f, 100f, 1000f, 10000f, 100000f };
     public static int CurrentRateIndex { get; private set; }
-    public static Modes WarpMode { get; private set; } = Modes.HIGH;
+    public static Modes WarpMode = Modes.HIGH;
     public static void SetRate(int rateIndex, bool instant, bool postScreenMessage) => CurrentRateIndex = rateIndex;
 }

@@ -81,7 +81,7 @@ public class Planetarium : MonoBehaviour
     public static double GetUniversalTime() => fetch != null ? fetch.UT : 0.0;
 }
 
-public enum VesselType { Debris, SpaceObject, Probe, Ship, Station, Base }
+public enum VesselType { Debris, SpaceObject, Probe, Ship, Station }
 
 public class Vessel : MonoBehaviour
 {

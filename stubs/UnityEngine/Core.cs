@@ -14,7 +14,7 @@ namespace UnityEngine
     public class Object
     {
         static int nextId;
-        readonly int id = ++nextId;
+        int id = ++nextId;
         internal bool destroyed;
         string objName = "";
 
@@ -44,16 +44,15 @@ namespace UnityEngine
         public static T Instantiate<T>(T original) where T : Object
         {
             var copy = (T)original.Clone();
+            copy.id = ++nextId;
             copy.name = original.name + "(Clone)";
             return copy;
         }
-        internal virtual Object Clone() => throw new NotSupportedException("Instantiate of " + GetType().Name);
+        internal virtual Object Clone() => (Object)MemberwiseClone();
 
         public static T[] FindObjectsOfType<T>() where T : Object =>
             FrameDriver.objects.Where(g => !g.destroyed && g.activeInHierarchy)
                 .SelectMany(g => g.components).OfType<T>().ToArray();
-
-        public override string ToString() => name + " (" + GetType().Name + ")";
     }
 
     public class GameObject : Object
@@ -62,7 +61,6 @@ namespace UnityEngine
         internal bool keep;
         bool active = true;
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name)
         {
             this.name = name;
@@ -71,7 +69,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);

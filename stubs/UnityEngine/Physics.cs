@@ -12,7 +12,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
         public Collider collider;
     }
 
@@ -122,7 +121,7 @@ namespace UnityEngine
             {
                 float d = c.Cast(origin, dir);
                 if (!float.IsNaN(d) && d <= maxDistance)
-                    hits.Add(new RaycastHit { distance = d, point = origin + dir * d, collider = c });
+                    hits.Add(new RaycastHit { distance = d, collider = c });
             }
             return hits.ToArray();
         }
