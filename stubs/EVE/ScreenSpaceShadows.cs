@@ -45,7 +45,7 @@ namespace Atmosphere
 
     public class ScreenSpaceShadowsRenderer
     {
-        public CommandBuffer renderingCommandBuffer = new CommandBuffer { name = "EVE screenspace shadows" };
+        public CommandBuffer renderingCommandBuffer = new CommandBuffer();
         readonly int target = Shader.PropertyToID("Temp screenspace shadows RT");
 
         public void UpdateCommandBuffer(List<Material> clouds2D, List<Material> eclipses, Material lightVolume)

@@ -241,7 +241,7 @@ public class BaseEvent
 
 public class BaseAction
 {
-    public string name, guiName;
+    public string name;
     internal Action<KSPActionParam> call;
     public void Invoke(KSPActionParam param) => call(param);
 }
@@ -273,7 +273,7 @@ public class PartModule : MonoBehaviour
             var e = m.GetCustomAttribute<KSPEvent>();
             if (e != null) Events.Add(new BaseEvent { name = m.Name, guiName = e.guiName, call = (Callback)m.CreateDelegate(typeof(Callback), this) });
             var a = m.GetCustomAttribute<KSPAction>();
-            if (a != null) Actions.Add(new BaseAction { name = m.Name, guiName = a.guiName, call = (Action<KSPActionParam>)m.CreateDelegate(typeof(Action<KSPActionParam>), this) });
+            if (a != null) Actions.Add(new BaseAction { name = m.Name, call = (Action<KSPActionParam>)m.CreateDelegate(typeof(Action<KSPActionParam>), this) });
         }
     }
 

@@ -15,11 +15,7 @@ namespace UnityEngine
 
         public Vector3[] vertices { get; set; } = new Vector3[0];
         public bool isReadable { get; private set; } = true;
-        public int subMeshCount
-        {
-            get => subMeshes.Count;
-            set { while (subMeshes.Count < value) subMeshes.Add(new int[0]); subMeshes.RemoveRange(value, subMeshes.Count - value); }
-        }
+        public int subMeshCount => subMeshes.Count;
         public int[] GetTriangles(int submesh) => (int[])subMeshes[submesh].Clone();
         public void SetTriangles(int[] triangles, int submesh) => subMeshes[submesh] = (int[])triangles.Clone();
 
@@ -146,7 +142,6 @@ namespace UnityEngine.Rendering
             public Material material;
         }
         public readonly List<Command> commands = new List<Command>();
-        public string name { get; set; }
         public void Clear() => commands.Clear();
         public void Blit(Texture source, int destination, Material mat) =>
             commands.Add(new Command { source = source, destination = destination, material = mat });
