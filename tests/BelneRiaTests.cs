@@ -100,11 +100,13 @@ public class BelneRiaTests
     [Fact]
     public void SceneEndRestoresMaterialsAndRemovesLights()
     {
-        MeshRenderer r = Site();
+        MeshRenderer r = Site(), hw = Lamp("HW_Lamp", new[] { Vector3.zero }, Lens);
+        hw.gameObject.layer = 0;
         Sun(r, -10);
         Material copy = r.sharedMaterials[1];
         Sim.Scene(GameScenes.SPACECENTER);
         Assert.Equal(new[] { Plain, Lens }, r.sharedMaterials);
+        Assert.Equal(new[] { Lens }, hw.sharedMaterials);
         Assert.True(copy == null);
         Assert.Empty(r.GetComponentsInChildren<Light>(true));
     }

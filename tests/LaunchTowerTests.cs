@@ -44,13 +44,15 @@ public class LaunchTowerTests
         return p.Modules[0];
     }
 
-    static float Angle(PartModule m, string hinge) =>
-        Vector3.Angle(m.part.transform.Find("model/" + hinge).localRotation * Vector3.forward, Vector3.forward);
+    // The turn of the hinge that holds the named piece: arm B's mesh, arm A's hardware, arm C's mesh or the crane.
+    static float Angle(PartModule m, string piece) => Vector3.Angle(m.part.transform.Find("model")
+        .GetComponentsInChildren<Transform>(true).First(t => t.name == piece).parent.localRotation * Vector3.forward, Vector3.forward);
     static void Arms(PartModule m, double arm, double crane)
     {
-        Assert.Equal(arm, Angle(m, "GallarenTowerArmPivot_0"), 0.5);
-        Assert.Equal(arm, Angle(m, "GallarenTowerArmPivot_1"), 0.5);
-        Assert.Equal(crane, Angle(m, "GallarenTowerCranePivot"), 0.5);
+        Assert.Equal(arm, Angle(m, "armB_arm"), 0.5);
+        Assert.Equal(arm, Angle(m, "HWARM2_LADDER"), 0.5);
+        Assert.Equal(0, Angle(m, "armC_arm"), 0.1);
+        Assert.Equal(crane, Angle(m, "CLD_R6_ROOF_HAMMERHEAD_CRANE_ART"), 0.5);
     }
 
     [Fact]
@@ -69,9 +71,12 @@ public class LaunchTowerTests
         Sim.Start();
         Sim.Scene(GameScenes.EDITOR);
         var model = Editor(ConfigNode.Parse(Mod).nodes[0]).part.transform.Find("model");
-        Assert.Equal(2, model.GetComponentsInChildren<Transform>(true).Count(t => t.name.StartsWith("GallarenTowerArmPivot_")));
+        Assert.Equal(3, model.GetComponentsInChildren<Transform>(true).Count(t => t.name.StartsWith("GallarenTowerArmPivot_")));
         Assert.Equal(360, model.Find("GallarenTowerArmPivot_0/armB_arm").GetComponent<MeshFilter>().sharedMesh.GetTriangles(0).Length);
-        Assert.NotNull(model.Find("GallarenTowerArmPivot_1/HWARM2_LADDER"));
+        // arm C, too thin and without hardware, keeps its triangles on a hinge that does not swing
+        Assert.Equal(150, model.Find("GallarenTowerArmPivot_1/armC_arm").GetComponent<MeshFilter>().sharedMesh.GetTriangles(0).Length);
+        var ladder = model.GetComponentsInChildren<Transform>(true).First(t => t.name == "HWARM2_LADDER");
+        Assert.True(ladder.parent.name.StartsWith("GallarenTowerArmPivot_") && ladder.parent.Find("armA_arm") != null);
         Assert.NotNull(model.Find("GallarenTowerCranePivot/CLD_R6_ROOF_HAMMERHEAD_CRANE_ART"));
     }
 
@@ -85,11 +90,11 @@ public class LaunchTowerTests
         Assert.False(m.Events["Retract"].active);
         Assert.True(m.Events["Extend"].active);
         FrameDriver.Frames(24, 0.1f);
-        Assert.Equal(40, Angle(m, "GallarenTowerArmPivot_0"), 0.5);   // 0.4 s latch, then half of 4 s
-        Assert.Equal(30.7, Angle(m, "GallarenTowerArmPivot_1"), 0.5); // 0.25 s later
-        Assert.Equal(11, Angle(m, "GallarenTowerCranePivot"), 0.5);   // crane over 9 s
+        Assert.Equal(40, Angle(m, "armB_arm"), 0.5);   // 0.4 s latch, then half of 4 s
+        Assert.Equal(30.7, Angle(m, "HWARM2_LADDER"), 0.5); // 0.25 s later
+        Assert.Equal(11, Angle(m, "CLD_R6_ROOF_HAMMERHEAD_CRANE_ART"), 0.5);   // crane over 9 s
         FrameDriver.Frames(23, 0.1f);
-        Assert.Equal(80, Angle(m, "GallarenTowerArmPivot_1"), 0.1);   // timeline 4.65 s
+        Assert.Equal(80, Angle(m, "HWARM2_LADDER"), 0.1);   // timeline 4.65 s
         FrameDriver.Frames(44, 0.1f);
         Arms(m, 80, 90);
         var node = new ConfigNode("MODULE");

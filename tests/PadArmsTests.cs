@@ -5,6 +5,8 @@ public class PadArmsTests
 {
     static Transform frame;
     static ModuleEngines engine;
+    // A rocket standing on the pad has its centre of mass this far above the launch point.
+    static readonly Vector3 Stand = Vector3.up * 15;
 
     // A turned pad frame in flight; each arm (y, tris, end): pivot at (0, y, 20), a strip from z 18 to end.
     static Vessel Pad(params (float y, int tris, float end)[] arms)
@@ -24,7 +26,7 @@ public class PadArmsTests
             Meshes.Node(copy, "SERVICE_ARM_R3_SWING_PIVOT_CONTROL_ART_ZERO", new Vector3(0, y, 20));
             Meshes.Strip(frame, "m" + n, new Vector3(-2, y - 1, 18), new Vector3(2, y + 1, end), tris);
         }
-        var v = Sim.Vessel(b, frame.position);
+        var v = Sim.Vessel(b, frame.position + Stand, Vessel.Situations.PRELAUNCH);
         engine = (ModuleEngines)Sim.Part(v, "engine", null, "MODULE { name = ModuleEngines }").Modules[0];
         FrameDriver.Frame();
         return v;
@@ -48,30 +50,33 @@ public class PadArmsTests
     }
 
     [Fact]
-    public void SplitMovesOnlyWhollyInsideTrianglesAndDropsThinArms()
+    public void SplitMovesOnlyWhollyInsideTrianglesAndLeavesThinArmsFixed()
     {
         Pad((10, 300, 2), (30, 100, 6));
         // strip crosses the envelope's end 4 m short of the launch point: 262 of 300 inside
         Assert.Equal(262 * 3, Hinge(1).Find("m1_arm").GetComponent<MeshFilter>().sharedMesh.GetTriangles(0).Length);
         Assert.Equal(38 * 3, frame.Find("m1").GetComponent<MeshFilter>().sharedMesh.GetTriangles(0).Length);
-        Assert.Null(Hinge(2));
+        Assert.Equal(100 * 3, Hinge(2).Find("m2_arm").GetComponent<MeshFilter>().sharedMesh.GetTriangles(0).Length);
+        Fire(true);
+        FrameDriver.Frames(60, 0.1f);
+        Assert.Equal(0, Angle(2), 0.1);
     }
 
     [Fact]
     public void OnlyNearbyVesselTriggersScrubReArmsLiftOffSwings()
     {
         var v = Pad((10, 200, 6));
-        v.transform.position = new Vector3(400, 0, 0);
+        v.transform.position = new Vector3(400, 0, 0) + Stand;
         Fire(true);
         FrameDriver.Frames(60, 0.1f);
         Assert.Equal(0, Angle(1), 0.1);
-        v.transform.position = frame.position;
+        v.transform.position = frame.position + Stand;
         FrameDriver.Frames(20, 0.1f);
         Assert.True(Angle(1) > 5);
         Fire(false);
         FrameDriver.Frame();
         Assert.Equal(0, Angle(1), 0.1);
-        v.transform.position = frame.position + Vector3.up * 3;
+        v.transform.position = frame.position + Stand + Vector3.up * 3;
         FrameDriver.Frames(60, 0.1f);
         Assert.Equal(80, Angle(1), 0.1);
     }

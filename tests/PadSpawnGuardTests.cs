@@ -5,10 +5,11 @@ public class PadSpawnGuardTests
 {
     const string Pad = "Statio Caelestis Aromata Pad I";
 
-    // A vessel of one part landed at 70 m (the body's pole is the world origin), seen for one frame.
-    static Vessel Landed(bool packed, string at = Pad)
+    // A vessel of one part standing at 70 m (the body's pole is the world origin), seen for one frame;
+    // landed, or rolled out before launch.
+    static Vessel Landed(bool packed, string at = Pad, Vessel.Situations sit = Vessel.Situations.LANDED)
     {
-        var v = Sim.Vessel(FlightGlobals.Bodies[0], new Vector3(0, 70, 0), Vessel.Situations.LANDED, at);
+        var v = Sim.Vessel(FlightGlobals.Bodies[0], new Vector3(0, 70, 0), sit, at);
         Sim.Part(v, "p");
         if (packed) v.GoOnRails();
         FrameDriver.Frame();
@@ -34,7 +35,7 @@ public class PadSpawnGuardTests
     public void PutsBackPackedVesselDroppedOnPadFromFlightStart()
     {
         Flight();
-        Vessel v = Landed(true);
+        Vessel v = Landed(true, sit: Vessel.Situations.PRELAUNCH);
         Drop(v, 61);
         Assert.Equal(70f, v.transform.position.y, 3);
         Assert.Equal(70, v.altitude, 3);
@@ -64,7 +65,7 @@ public class PadSpawnGuardTests
     public void WatchesFromUnpackingForSixSecondsAndOnlyOwnSites()
     {
         Flight();
-        Vessel v = Landed(true);
+        Vessel v = Landed(true, sit: Vessel.Situations.PRELAUNCH);
         FrameDriver.Frames(350);
         v.GoOffRails();
         FrameDriver.Frames(250);

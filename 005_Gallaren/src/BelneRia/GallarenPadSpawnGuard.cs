@@ -63,9 +63,9 @@ namespace BelneRia
 					Watch w;
 					if (!watched.TryGetValue(v, out w))
 					{
-						if (v.situation == Vessel.Situations.LANDED && OurSite(v))
+						if ((v.situation == Vessel.Situations.LANDED || v.situation == Vessel.Situations.PRELAUNCH) && OurSite(v))
 						{
-							// The first frame a landed vessel on our site is seen fixes the
+							// The first frame a vessel landed or rolled out on our site is seen fixes the
 							// reference height; later sinking is measured from this.
 							w = new Watch { refAlt = v.mainBody.GetAltitude(v.transform.position) };
 							watched[v] = w;
@@ -77,11 +77,12 @@ namespace BelneRia
 					}
 					// start the post-physics timer once the vessel is unpacked on the ground;
 					// keep checking until WatchAfterPhysics seconds past that
-					if (w.physicsAt < 0f && !v.packed && v.situation == Vessel.Situations.LANDED && FlightGlobals.ready)
+					if (w.physicsAt < 0f && !v.packed && (v.situation == Vessel.Situations.LANDED || v.situation == Vessel.Situations.PRELAUNCH)
+						&& FlightGlobals.ready)
 						w.physicsAt = Time.time;
 					// Past the window the vessel stays in watched but is no longer corrected.
 					if (w.physicsAt >= 0f && Time.time - w.physicsAt > WatchAfterPhysics) continue;
-					if (v.situation != Vessel.Situations.LANDED) continue;
+					if (v.situation != Vessel.Situations.LANDED && v.situation != Vessel.Situations.PRELAUNCH) continue;
 					double alt = v.mainBody.GetAltitude(v.transform.position);
 					// Positive when below the placed height; e.g. placed at 70 m and now at 61 m
 					// gives 9 m, over MaxDrop, so it is moved up 9 m.

@@ -375,9 +375,9 @@ namespace Gallaren
 		{
 			foreach (Lamp l in lamps.Values)
 			{
-				// Only layer 15 renderers get their original materials back, matching the ones
-				// Apply paints through the copies.
-				if (l.r != null && l.orig != null && l.r.gameObject.layer == 15)
+				// Every lamp renderer gets its original materials back, as the copies it was
+				// given in Scan are destroyed below.
+				if (l.r != null && l.orig != null)
 					l.r.sharedMaterials = l.orig;
 				if (l.spots != null)
 					foreach (Light s in l.spots)

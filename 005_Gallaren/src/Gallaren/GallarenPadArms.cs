@@ -29,6 +29,8 @@ namespace Gallaren
             public Transform launchpad;
             public List<Arm> arms = new List<Arm>();
             public double liftUT = -1;
+            public Vessel vessel;
+            public double rest;
         }
         readonly List<Pad> pads = new List<Pad>();
         readonly HashSet<int> done = new HashSet<int>();
@@ -139,9 +141,9 @@ namespace Gallaren
                 hinge.rotation = frame.rotation;
                 int inMesh = 0;
                 foreach (var mf in meshes) inMesh += Cut(mf, frame, inside, hinge);
-                // The triangles already moved are only removed from the scene together with the
-                // hinge. The base meshes keep their holes.
-                if (inMesh < MinTris) { Destroy(hinge.gameObject); continue; }
+                // An arm with too few triangles keeps its hinge unswung, so the triangles already
+                // cut from the base meshes stay in place; a hinge that took none is removed.
+                if (inMesh < MinTris) { if (inMesh == 0) Destroy(hinge.gameObject); continue; }
                 // The stagger counts only the arms that were kept, so a skipped arm leaves no gap
                 // in the timing.
                 pad.arms.Add(new Arm { pivot = hinge, rest = hinge.localRotation, delay = index++ * Stagger });
@@ -244,13 +246,19 @@ namespace Gallaren
                     }
                     // Ignition or the rocket rising off the pad stamps the clock; the arms then wait out the latch
                     // and their stagger before swinging.
-                    double above = active.altitude
+                    // The rise is measured from the lowest height seen for this vessel, where it
+                    // stands on the pad, as its centre of mass sits well above the launch point.
+                    double height = active.altitude
                         - FlightGlobals.getAltitudeAtPos(pad.launchpad.position);
+                    if (pad.vessel != active) { pad.vessel = active; pad.rest = height; }
+                    pad.rest = Math.Min(pad.rest, height);
+                    double above = height - pad.rest;
                     // The clock is stamped only once per launch, so later frames cannot restart
                     // the swing.
                     if (pad.liftUT < 0 && (firing || above > 2)) pad.liftUT = now;
                     // A scrubbed ignition on the pad re-arms the arms.
-                    if (pad.liftUT >= 0 && !firing && active.situation == Vessel.Situations.LANDED && above < 2)
+                    if (pad.liftUT >= 0 && !firing && above < 2
+                        && (active.situation == Vessel.Situations.LANDED || active.situation == Vessel.Situations.PRELAUNCH))
                         pad.liftUT = -1;
                 }
                 foreach (var arm in pad.arms)

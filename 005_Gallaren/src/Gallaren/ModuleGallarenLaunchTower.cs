@@ -138,9 +138,9 @@ namespace Gallaren
                 foreach (var h in hardware)
                     if (h != null && h.name.StartsWith(prefix)) { h.SetParent(hinge, true); nodes++; }
 
-                // An arm is kept if it has enough triangles or any hardware. Hardware already
-                // reparented is destroyed together with the hinge.
-                if (moved < 100 && nodes == 0) { Destroy(hinge.gameObject); continue; }
+                // An arm swings if it has enough triangles or any hardware. Otherwise its hinge stays
+                // unswung, so the triangles already cut stay in place; a hinge that took none is removed.
+                if (moved < 100 && nodes == 0) { if (moved == 0) Destroy(hinge.gameObject); continue; }
                 arms.Add(new Arm { pivot = hinge, rest = hinge.localRotation, delay = index++ * stagger });
                 Debug.Log("[GallarenLaunchTower] arm " + index + " at " + tip.y.ToString("F1") + " m: "
                     + moved + " triangles, " + nodes + " hardware nodes");
