@@ -216,8 +216,7 @@ namespace Gallaren
 			Transform pad = null;
 			if (r.transform.parent != null)
 			{
-				Transform[] all = r.transform.parent.GetComponentsInChildren<Transform>(true);
-				foreach (Transform t in all)
+				foreach (Transform t in r.transform.parent.GetComponentsInChildren<Transform>(true))
 					if (t.name == "_launchpad") { pad = t; break; }
 			}
 

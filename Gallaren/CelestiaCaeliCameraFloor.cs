@@ -174,7 +174,7 @@ namespace Gallaren
 
                 Vector3 p = cam.mainCamera.transform.position;
                 Vector3 up = (p - (Vector3)body.position).normalized;
-                double camAlt = body.GetAltitude((Vector3d)p);
+                double camAlt = body.GetAltitude(p);
                 // Above 20 km the surface checks and the hull push skip nothing else; the hull
                 // push has already run by this point.
                 if (camAlt > 20000.0)
@@ -195,7 +195,7 @@ namespace Gallaren
                 if (body.pqsController != null)
                 {
                     double h = body.pqsController.GetSurfaceHeight(
-                        body.GetRelSurfaceNVector(body.GetLatitude((Vector3d)p), body.GetLongitude((Vector3d)p)))
+                        body.GetRelSurfaceNVector(body.GetLatitude(p), body.GetLongitude(p)))
                         - body.Radius;
                     // Over ocean the floor is sea level, so the camera is not held down to the sea
                     // bed.
@@ -208,8 +208,7 @@ namespace Gallaren
 
                 // Lifting starts once the camera is less than Margin above the ground. With under
                 // = -1 (1 m above), it lifts; with under = -2, it does not.
-                bool lifted = under > -Margin;
-                if (lifted)
+                if (under > -Margin)
                 {
                     // The pitch grows by Step each lifted frame, never past maxPitch. It takes
                     // about 29 frames to gain 1 degree.
@@ -405,14 +404,14 @@ namespace Gallaren
                     return true;
                 FlightCamera fc = FlightCamera.fetch;
                 return fc != null && fc.mainCamera != null
-                    && NearPos((Vector3d)fc.mainCamera.transform.position, FlightGlobals.currentMainBody);
+                    && NearPos(fc.mainCamera.transform.position, FlightGlobals.currentMainBody);
             }
             // In the KSC scene, judge the camera against the home body.
             if (HighLogic.LoadedScene == GameScenes.SPACECENTER)
             {
                 // Null on frames between lookups, so Near() reports false then.
                 Camera cam = KscCamera();
-                return cam != null && NearPos((Vector3d)cam.transform.position, FlightGlobals.GetHomeBody());
+                return cam != null && NearPos(cam.transform.position, FlightGlobals.GetHomeBody());
             }
             return false;
         }

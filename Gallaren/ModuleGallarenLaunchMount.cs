@@ -130,11 +130,10 @@ namespace Gallaren
                 }
             }
             // local gravity at the vessel's centre of mass
-            double gParam = vessel.mainBody.gravParameter;
             // This is the squared distance, so mu / r² gives local gravity. Example: mu 4e14 and r
             // 6.4e6 m give 4e14 / 4.096e13 ≈ 9.77 m/s².
             double gRadius = (vessel.CoMD - vessel.mainBody.position).sqrMagnitude;
-            double gravAccel = gParam / gRadius;
+            double gravAccel = vessel.mainBody.gravParameter / gRadius;
             // Example: 200 kN of upward thrust on 18 t at 9.81 m/s² gives 200 / (18 × 9.81) ≈
             // 1.13, which is at least 1.05, so the hold timer starts. If the counted mass is zero
             // the ratio is 0, and the stand never lets go on its own.

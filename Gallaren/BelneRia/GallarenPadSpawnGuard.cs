@@ -92,14 +92,14 @@ namespace BelneRia
 					Vector3 up = (v.transform.position - (Vector3)v.mainBody.position).normalized * (float)drop;
 					if (v.packed)
 					{
-						v.SetPosition((Vector3d)(v.transform.position + up));
+						v.SetPosition(v.transform.position + up);
 						// Packed vessels are positioned from their stored altitude, so it is
 						// raised with the transform.
 						v.altitude += drop;
 					}
 					else
 					{
-						v.SetPosition((Vector3d)(v.transform.position + up));
+						v.SetPosition(v.transform.position + up);
 						foreach (Part p in v.parts)
 						{
 							if (p.Rigidbody == null) continue;
