@@ -44,13 +44,13 @@ namespace Gallaren
         {
             bool web = false;
             why = "Mirage settings not found (base terrain assumed)";
-            foreach (ConfigNode no in GameDatabase.Instance.GetConfigNodes("Mirage"))
-                if (no.HasValue("webStreaming"))
+            foreach (ConfigNode node in GameDatabase.Instance.GetConfigNodes("Mirage"))
+                if (node.HasValue("webStreaming"))
                 {
                     // If several Mirage nodes set webStreaming, the last one decides. Any value
                     // other than "true" (in any case) counts as base terrain.
-                    web = string.Equals(no.GetValue("webStreaming").Trim(), "true", StringComparison.OrdinalIgnoreCase);
-                    why = "Mirage webStreaming = " + no.GetValue("webStreaming").Trim();
+                    web = string.Equals(node.GetValue("webStreaming").Trim(), "true", StringComparison.OrdinalIgnoreCase);
+                    why = "Mirage webStreaming = " + node.GetValue("webStreaming").Trim();
                 }
             return web;
         }
@@ -69,7 +69,7 @@ namespace Gallaren
             return GameDatabase.Instance.GetConfigNodes("Sol_Configuration").Length == 0 ? null : "Real";
         }
 
-        static float F(ConfigNode n, string key, float fallback)
+        static float ReadFloat(ConfigNode n, string key, float fallback)
         {
             float v;
             // This accepts only invariant-culture numbers, such as "1.5" with a dot. A missing or
@@ -79,7 +79,7 @@ namespace Gallaren
             return v;
         }
 
-        static double D(ConfigNode n, string key, double fallback)
+        static double ReadDouble(ConfigNode n, string key, double fallback)
         {
             double v;
             if (!n.HasValue(key) || !double.TryParse(n.GetValue(key), NumberStyles.Float,
@@ -96,8 +96,8 @@ namespace Gallaren
                 // The earlier value is passed as the fallback. A later GALLAREN_GROUND_FIT node
                 // overrides the centre only where it sets a key, and the centre stays NaN if none
                 // sets it.
-                centreLat = D(root, "centreLatitude", centreLat);
-                centreLon = D(root, "centreLongitude", centreLon);
+                centreLat = ReadDouble(root, "centreLatitude", centreLat);
+                centreLon = ReadDouble(root, "centreLongitude", centreLon);
                 foreach (ConfigNode g in root.GetNodes("GROUP"))
                     if (g.HasValue("name")) defs[g.GetValue("name").Trim()] = g;
             }
@@ -148,7 +148,7 @@ namespace Gallaren
                 ConfigNode def = defs[gc.Group];
 
                 // the configured rise is not applied when the terrain is web-streamed
-                float rise = terrainWeb ? 0f : F(def, "rise", 0f);
+                float rise = terrainWeb ? 0f : ReadFloat(def, "rise", 0f);
                 if (scale == "Real")
                 {
                     if (rise != 0f)
@@ -174,7 +174,7 @@ namespace Gallaren
                     continue;
                 }
 
-                float ground = F(def, "ground", float.NaN);
+                float ground = ReadFloat(def, "ground", float.NaN);
                 if (float.IsNaN(ground) || double.IsNaN(centreLat) || double.IsNaN(centreLon))
                 {
                     Debug.LogWarning("[GallarenGroundFit] " + gc.Group + ": no Real-scale ground / site centre in GALLAREN_GROUND_FIT - left as built");
@@ -197,7 +197,7 @@ namespace Gallaren
                 double lonNew = centreLon + q * (lonOld - centreLon)
                                 * Math.Cos(latOld * Math.PI / 180.0) / Math.Cos(latNew * Math.PI / 180.0);
 
-                float gRef = F(def, scale == "Quarter" ? "groundQuarter" : "groundStock", ground);
+                float gRef = ReadFloat(def, scale == "Quarter" ? "groundQuarter" : "groundStock", ground);
                 // This is measured from the configured Real-scale ground, so the group's own
                 // height above ground carries over unchanged.
                 float rel = gc.RadiusOffset - ground;          // freestanding part of the group

@@ -105,7 +105,7 @@ namespace Gallaren
             // mass and upward thrust of everything except this stand and the
             // parts attached directly to it
             double otherMass = 0;
-            double thrustOnPower = 0;
+            double upThrust = 0;
             // Up is the line from the body's centre through the vessel's centre of mass, so tilted
             // nozzles only count the part of their thrust along it.
             Vector3d up = (vessel.CoMD - vessel.mainBody.position).normalized;
@@ -125,19 +125,19 @@ namespace Gallaren
                     // opposite the transform's forward axis. An engine pointing sideways adds
                     // nothing, and one pointing up subtracts.
                     foreach (Transform t in e.thrustTransforms)
-                        thrustOnPower += Vector3d.Dot(-t.forward, up) * e.finalThrust
+                        upThrust += Vector3d.Dot(-t.forward, up) * e.finalThrust
                             / Mathf.Max(1, e.thrustTransforms.Count);
                 }
             }
             // local gravity at the vessel's centre of mass
             // This is the squared distance, so mu / r² gives local gravity. Example: mu 4e14 and r
             // 6.4e6 m give 4e14 / 4.096e13 ≈ 9.77 m/s².
-            double gRadius = (vessel.CoMD - vessel.mainBody.position).sqrMagnitude;
-            double gravAccel = vessel.mainBody.gravParameter / gRadius;
+            double rSquared = (vessel.CoMD - vessel.mainBody.position).sqrMagnitude;
+            double gravAccel = vessel.mainBody.gravParameter / rSquared;
             // Example: 200 kN of upward thrust on 18 t at 9.81 m/s² gives 200 / (18 × 9.81) ≈
             // 1.13, which is at least 1.05, so the hold timer starts. If the counted mass is zero
             // the ratio is 0, and the stand never lets go on its own.
-            double otherLiftTWR = otherMass > 0 ? thrustOnPower / (otherMass * gravAccel) : 0;
+            double otherLiftTWR = otherMass > 0 ? upThrust / (otherMass * gravAccel) : 0;
             holdStatus = "armed - TWR " + otherLiftTWR.ToString("F2") + " / " + releaseTWR.ToString("F2");
             if (otherLiftTWR < releaseTWR)
             {
@@ -156,8 +156,8 @@ namespace Gallaren
                 // tower service arms still swinging? hold until they are clear
                 foreach (Part cp in part.children)
                 {
-                    ModuleGallarenLaunchTower cut = cp.FindModuleImplementing<ModuleGallarenLaunchTower>();
-                    if (cut != null && cut.ArmsSwinging(armsClearAt))
+                    ModuleGallarenLaunchTower tower = cp.FindModuleImplementing<ModuleGallarenLaunchTower>();
+                    if (tower != null && tower.ArmsSwinging(armsClearAt))
                     {
                         holdStatus = "armed - holding until the service arms are clear";
                         return;
@@ -280,12 +280,12 @@ namespace Gallaren
                         continue;                      // only points near the bottom
                     // Each point is moved down onto the plane of the lowest point, so every ray
                     // measures depth against the same level.
-                    Vector3 room = pt + up * (lowest - Vector3.Dot(pt, up));
+                    Vector3 onLevel = pt + up * (lowest - Vector3.Dot(pt, up));
                     float surface = float.MaxValue;
                     // The ray starts 4 m above that level and runs 4.3 m, reaching 0.3 m below it.
                     // Example: a deck hit at 3.2 m means the bottom is 0.8 m inside. A hit below
                     // the level gives a negative depth, which the max with 0 ignores.
-                    RaycastHit[] hitsDown = Physics.RaycastAll(room + up * 4f, -up, 4.3f, ~0,
+                    RaycastHit[] hitsDown = Physics.RaycastAll(onLevel + up * 4f, -up, 4.3f, ~0,
                         QueryTriggerInteraction.Ignore);
                     for (int h = 0; h < hitsDown.Length; h++)
                     {

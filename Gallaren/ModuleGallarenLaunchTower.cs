@@ -45,11 +45,11 @@ namespace Gallaren
         Transform cranePivot;
         Quaternion craneRest;
         /// <summary>
-        /// f is the arms' retraction progress and fc the crane's, each running from 0 (extended) to
+        /// The arms' and the crane's retraction progress, each running from 0 (extended) to
         /// 1 (retracted).
         /// </summary>
-        float f;
-        float fc;
+        float armProgress;
+        float craneProgress;
         bool ready;
 
         // True while the arms are retracted but have not yet passed 'clearAt' of their sweep. Starts the
@@ -60,7 +60,7 @@ namespace Gallaren
             // Calling this also starts the retraction, so a caller asking whether the arms are
             // swinging gets them moving.
             if (!retracted && autoRetract) Retract();
-            return retracted && f < clearAt;
+            return retracted && armProgress < clearAt;
         }
 
         public override void OnStart(StartState state)
@@ -70,7 +70,7 @@ namespace Gallaren
             try { Setup(); }
             catch (Exception e) { Debug.LogWarning("[GallarenLaunchTower] setup failed: " + e); }
             // A persisted retracted state restores the pose at once, without animating it.
-            f = fc = retracted ? 1f : 0f;
+            armProgress = craneProgress = retracted ? 1f : 0f;
             Apply();
             UpdateEvents();
         }
@@ -236,7 +236,7 @@ namespace Gallaren
         void Apply()
         {
             // The arm timeline spans the latch, every stagger and one swing. With six arms that is
-            // 4 + 0.4 + 1.25 = 5.65 s, and f maps linearly onto it.
+            // 4 + 0.4 + 1.25 = 5.65 s, and armProgress maps linearly onto it.
             float total = swingSeconds + latch + stagger * Mathf.Max(0, arms.Count - 1);
             for (int i = 0; i < arms.Count; i++)
             {
@@ -244,11 +244,11 @@ namespace Gallaren
                 if (arm.pivot == null) continue;
                 // Ease clamps t, so arms that have not started yet hold at their rest pose and
                 // arms that have finished hold fully swung.
-                float t = (f * total - latch - arm.delay) / swingSeconds;
+                float t = (armProgress * total - latch - arm.delay) / swingSeconds;
                 arm.pivot.localRotation = arm.rest * Quaternion.AngleAxis(swingDeg * Ease(t), Vector3.up);
             }
             if (cranePivot != null)
-                cranePivot.localRotation = craneRest * Quaternion.AngleAxis(craneDeg * Ease(fc), Vector3.up);
+                cranePivot.localRotation = craneRest * Quaternion.AngleAxis(craneDeg * Ease(craneProgress), Vector3.up);
         }
 
         public void Update()
@@ -270,8 +270,8 @@ namespace Gallaren
             bool changed = false;
             // Arms and crane move at their own rates towards the same target, so the crane takes
             // craneSeconds while the arms take the full timeline.
-            if (f != target) { f = Mathf.MoveTowards(f, target, dt / total); changed = true; }
-            if (fc != target) { fc = Mathf.MoveTowards(fc, target, dt / craneSeconds); changed = true; }
+            if (armProgress != target) { armProgress = Mathf.MoveTowards(armProgress, target, dt / total); changed = true; }
+            if (craneProgress != target) { craneProgress = Mathf.MoveTowards(craneProgress, target, dt / craneSeconds); changed = true; }
             if (changed) Apply();
         }
 
