@@ -17,7 +17,7 @@ namespace Gallaren
     [KSPAddon(KSPAddon.Startup.Flight, false)]
     public class ZalbeTo : MonoBehaviour
     {
-        // Master switch: this example performs NO automatic toggling.
+        // Master switch: this class performs NO automatic toggling.
         // `on` defaults to FALSE so that simply installing it does nothing.
         public static bool on = false;
 
@@ -101,7 +101,7 @@ namespace Gallaren
             return guardState == 1;
         }
 
-        // This example is scoped to vessels built from Gallaren parts.
+        // The camera floor is scoped to vessels built from Gallaren parts.
         static bool IsGallarenPart(Part p)
         {
             if (p == null || p.partInfo == null || p.partInfo.name == null)

@@ -111,7 +111,7 @@ namespace Gallaren
             Vector3d up = (vessel.CoMD - vessel.mainBody.position).normalized;
             foreach (Part p in vessel.parts)
             {
-                // Rule: the stand and any part whose parent is the stand are left out of both mass
+                // The stand and any part whose parent is the stand are left out of both mass
                 // and thrust, so the ratio covers the rest of the vessel only.
                 if (p == part || p.parent == part)
                     continue;
@@ -486,7 +486,6 @@ namespace Gallaren
                 + "still down). Part menu: Release now.";
         }
 
-        // --- release logic ---
         [KSPField] public float releaseTWR = 1.05f;
         [KSPField(guiActive = true, guiName = "Hold-down")]
         public string holdStatus = "holding";
