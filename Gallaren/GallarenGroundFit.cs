@@ -123,7 +123,7 @@ namespace Gallaren
             System.Reflection.FieldInfo fAll = typeof(StaticDatabase).GetField("allCenters",
                 System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Public
                 | System.Reflection.BindingFlags.NonPublic);
-            System.Collections.IDictionary all = fAll != null ? fAll.GetValue(null) as System.Collections.IDictionary : null;
+            IDictionary all = fAll != null ? fAll.GetValue(null) as IDictionary : null;
             if (all == null)
             {
                 Debug.LogWarning("[GallarenGroundFit] Kerbal Konstructs group list not readable (other KK version?) - site left as built");

@@ -122,7 +122,7 @@ namespace Gallaren
                 // axis of the envelope.
                 Vector2 dir = toC / dist, perp = new Vector2(-dir.y, dir.x);
                 // barrel out towards the launch point
-                System.Func<Vector3, bool> inside = q =>
+                Func<Vector3, bool> inside = q =>
                 {
                     var m = new Vector2(q.x - tip.x, q.z - tip.z);
                     float along = Vector2.Dot(m, dir), across = Vector2.Dot(m, perp);
@@ -155,7 +155,7 @@ namespace Gallaren
 
         // Splits one mesh by triangle: those entirely inside the envelope move to a child of the pivot, the rest
         // stay. Returns how many triangles moved.
-        int Cut(MeshFilter mf, Transform frame, System.Func<Vector3, bool> inside, Transform pivot)
+        int Cut(MeshFilter mf, Transform frame, Func<Vector3, bool> inside, Transform pivot)
         {
             Mesh src = mf.sharedMesh;
             Vector3[] v = src.vertices;

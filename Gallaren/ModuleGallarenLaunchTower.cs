@@ -116,7 +116,7 @@ namespace Gallaren
                 float dist = tip.z + rocketDistance;
                 if (dist < 3f) continue;
                 // envelope reaching from the pivot towards the rocket
-                System.Func<Vector3, bool> inside = q =>
+                Func<Vector3, bool> inside = q =>
                 {
                     // The envelope runs towards -z from the pivot. It starts 0.3 m out and stops 4
                     // m short of the rocket, is 6 m wide, and runs from 6 m below to 4 m above the
@@ -168,7 +168,7 @@ namespace Gallaren
 
         // Splits one mesh by triangle: those entirely inside the envelope move to a child of the pivot, the rest
         // stay. Returns how many triangles moved.
-        int Cut(MeshFilter mf, System.Func<Vector3, bool> inside, Transform pivot)
+        int Cut(MeshFilter mf, Func<Vector3, bool> inside, Transform pivot)
         {
             Mesh src = mf.sharedMesh;
             Vector3[] v = src.vertices;

@@ -18,7 +18,7 @@ namespace BelneRia
 		/// Stock's own launch handlers, taken off the button in Start and invoked only once the pad
 		/// reads clear.
 		/// </summary>
-		UnityEngine.UI.Button.ButtonClickedEvent original;
+		Button.ButtonClickedEvent original;
 
 		IEnumerator Start()
 		{
